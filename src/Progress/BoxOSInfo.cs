@@ -7,7 +7,7 @@ namespace UpdateProgress
 		// the operating system's name, such as "Microsoft Windows NT" or "Unix"
 		public static string Name
 		{
-			get { return Environment.OSVersion.VersionString.Substring(0, Environment.OSVersion.VersionString.IndexOf(Version)).Trim(); }
+			get { return Environment.OSVersion.VersionString.Substring(0, Environment.OSVersion.VersionString.IndexOf(Environment.OSVersion.Version.ToString(2))).Trim(); }
 		}
 
 		// the service pack's number alone, empty where there is none

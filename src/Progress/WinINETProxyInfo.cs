@@ -12,15 +12,13 @@ namespace UpdateProgress
 			[MarshalAs(UnmanagedType.Bool)]
 			public bool AutoDetect;
 
-			[MarshalAs(UnmanagedType.LPWStr)]
-			public string AutoConfigUrl;
+			// the strings are allocated by WinHTTP with GlobalAlloc: the caller frees them
+			public IntPtr AutoConfigUrl;
 
-			[MarshalAs(UnmanagedType.LPWStr)]
-			public string Proxy;
+			public IntPtr Proxy;
 
             // Separated by ';' to indicate which servers should bypass proxy. (proxy map should apply a proxy bypass)
-			[MarshalAs(UnmanagedType.LPWStr)]
-			public string ProxyBypass;
+			public IntPtr ProxyBypass;
 		}
 
 		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -48,8 +46,8 @@ namespace UpdateProgress
 		{
 			[MarshalAs(UnmanagedType.U4)]
 			private Int32 dwAccessType;
-			public string lpszProxy;
-			private string lpszProxyBypass;
+			public IntPtr lpszProxy;
+			public IntPtr lpszProxyBypass;
 		}
 
 		#endregion
@@ -103,9 +101,12 @@ namespace UpdateProgress
                 if (WinHttpGetIEProxyConfigForCurrentUser(ref ieProxyConfig))
                 {
                     autoDetect = ieProxyConfig.AutoDetect;
-                    autoConfigUrl = ieProxyConfig.AutoConfigUrl;
-                    proxy = ieProxyConfig.Proxy;
-                    proxyBypass = ieProxyConfig.ProxyBypass;
+                    autoConfigUrl = Marshal.PtrToStringUni(ieProxyConfig.AutoConfigUrl);
+                    proxy = Marshal.PtrToStringUni(ieProxyConfig.Proxy);
+                    proxyBypass = Marshal.PtrToStringUni(ieProxyConfig.ProxyBypass);
+                    Marshal.FreeHGlobal(ieProxyConfig.AutoConfigUrl);
+                    Marshal.FreeHGlobal(ieProxyConfig.Proxy);
+                    Marshal.FreeHGlobal(ieProxyConfig.ProxyBypass);
                     bResult = true;
                 }
                 else
@@ -162,7 +163,9 @@ namespace UpdateProgress
 
                 if (bResult)
                 {
-                    proxy = winINETProxyInfo.lpszProxy;
+                    proxy = Marshal.PtrToStringUni(winINETProxyInfo.lpszProxy);
+                    Marshal.FreeHGlobal(winINETProxyInfo.lpszProxy);
+                    Marshal.FreeHGlobal(winINETProxyInfo.lpszProxyBypass);
                 }
                 else
                 {

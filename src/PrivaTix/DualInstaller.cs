@@ -197,12 +197,9 @@ namespace PrivaTix
             {
                 Utils.LogEntry( "Installer exited or timed-out" );
                 Utils.LogEntry( String.Format( "Copy Installer Log from: {0} to: {1}.", installerLogFileSourcePath, _strAutoUpgradeMsiLogFilePath ) );
+                if( File.Exists( installerLogFileSourcePath ) )
                 {
-                    string installerLogFilePath = Path.Combine( _strNewInstallerDownloadDirectory, _strAutoUpgradeMsiLogFileName );
-                    if( File.Exists( installerLogFilePath ) )
-                    {
-                        System.IO.File.Copy( Path.Combine( _strNewInstallerDownloadDirectory, _strAutoUpgradeMsiLogFileName ), _strAutoUpgradeMsiLogFilePath, true );
-                    }
+                    File.Copy( installerLogFileSourcePath, _strAutoUpgradeMsiLogFilePath, true );
                 }
             }
             catch( Exception ex )
@@ -412,7 +409,7 @@ namespace PrivaTix
             downloadState._downloadTimeoutTimer.Stop();
             downloadState._downloadTimeoutTimer.Start();
 
-            _thisThread.ReportProgress( (int)(e.ProgressPercentage * DownloadPercentageOfTotalWork / 100), _currentStatus );
+            _thisThread.ReportProgress( e.ProgressPercentage * DownloadPercentageOfTotalWork / 100, _currentStatus );
 
             if( _thisThread.CancellationPending )
             {
@@ -449,13 +446,12 @@ namespace PrivaTix
             else if( e.Error != null )
             {
                 Utils.LogEntry( "DownloadFileCompleted: Error when downloading new update. Ex: " + e.Error.ToString( ) );
-                DownloadStateBundle bundle = (DownloadStateBundle)e.UserState;
-                if( bundle._retry >= 1 )
+                if( downloadState._retry >= 1 )
                 {
                     Utils.LogEntry( "DownloadFileCompleted: Retrying download..." );
                     BoxWebClient wc = (BoxWebClient)sender;
-                    bundle._retry--;
-                    wc.DownloadFileAsync( new Uri( bundle._installerUrl ), bundle._installerDownloadDestination, bundle );
+                    downloadState._retry--;
+                    wc.DownloadFileAsync( new Uri( downloadState._installerUrl ), downloadState._installerDownloadDestination, downloadState );
                     downloadState._downloadTimeoutTimer.Start();
                 }
                 else

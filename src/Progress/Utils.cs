@@ -105,9 +105,9 @@ namespace UpdateProgress
 			return dwordVal;
 		}
 
-		public static int GetRegistrySubKeyValueDWORD(RegistryKey regKey, string subkey, string valueName, int defaultStr)
+		public static int GetRegistrySubKeyValueDWORD(RegistryKey regKey, string subkey, string valueName, int defaultVal)
 		{
-			int dwordVal = defaultStr;
+			int dwordVal = defaultVal;
 
 			try
 			{

@@ -350,7 +350,7 @@ namespace PrivaTix
             try
             {
                 // Download to newInstaller folder
-                Utils.LogEntry(String.Format("DownloadInstaller: Starting download")) ;
+                Utils.LogEntry( "DownloadInstaller: Starting download" );
                 BoxWebClient wc = new BoxWebClient( 0 );
 
                 // download a deterministic file
